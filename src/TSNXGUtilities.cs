@@ -827,29 +827,4 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
             }
         }
     }    
-
-    /// <summary>
-    /// Flags stored in a ushort, so values can be combined and must stay distinct powers of two.
-    /// </summary>
-    [Flags, Guid(TSNXGUtilities.NodeOptionsInterfaceId)]
-    [ComVisible(true)]
-    public enum NodeOptions : ushort
-    {
-        ADC = 0x1,
-        ReadOnly = 0x2,
-        Unbundle = 0x4,
-        Bundled = 0x8,
-        WriteOnly = 0x10
-    }
-    
-    /// <summary>
-    /// Input is 0 and Output is 1.
-    /// </summary>
-    [Guid(TSNXGUtilities.NodeDirectionInterfaceId)]
-    [ComVisible(true)]
-    public enum NodeDirection
-    {
-        Input = 0,
-        Output
-    }
 }
