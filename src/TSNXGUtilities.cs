@@ -70,8 +70,7 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
 
         public bool IsValid
         {
-            // Always true.
-            get { return true; }
+            get { return _scriptEngine != null; }
         }
 
         public void UpdateBuildTargetsToGLL(string projectPath)
