@@ -685,15 +685,15 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                                         "IMAQ"};                        
         }        
 
-        public void GetClassesForNodeLibrary(string typeName, out string[] displayNames, out string[] longNames)
+        public void GetClassesForNodeLibrary(string typeName, out string[] longNames, out string[] classNames)
         {
             try
             {
                 // Blocks until the async lookup finishes; async failures arrive wrapped in an
                 // AggregateException.
                 var result = GetClassesForNodeLibraryAsync(typeName).Result;
-                displayNames = result.Item1;
                 longNames = result.Item2;
+                classNames = result.Item1;
             }
             catch (AggregateException aggregateException)
             {
