@@ -529,10 +529,10 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                         int allInputTerminals = 0;
                         foreach (var terminal in vi.ConnectorPane.Terminals)
                         {
-                            // Only terminals on the right side are counted here, and new ones are
+                            // Only terminals on the left side are counted here, and new ones are
                             // added on that side, so the hotspot for terminalPosition can be found
                             // afterwards.
-                            allInputTerminals = terminal.Side == TerminalSide.Right ? allInputTerminals + 1 : allInputTerminals;
+                            allInputTerminals = terminal.Side == TerminalSide.Left ? allInputTerminals + 1 : allInputTerminals;
                         }
 
                         if (terminalPosition >= allInputTerminals)
@@ -542,7 +542,7 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                             // with one counted terminal adds three.
                             for (var i = 0; i <= (terminalPosition - allInputTerminals); i++) // Adding any number of extra terminals
                             {
-                                vi.ConnectorPane.AddTerminal(TerminalSide.Right);
+                                vi.ConnectorPane.AddTerminal(TerminalSide.Left);
                             }
                         }
 
@@ -553,9 +553,9 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                         int allOutputTerminals = 0;
                         foreach (var terminal in vi.ConnectorPane.Terminals)
                         {
-                            // Only terminals on the left side are counted here, and new ones are
+                            // Only terminals on the right side are counted here, and new ones are
                             // added on that side, mirroring the input branch.
-                            allOutputTerminals = terminal.Side == TerminalSide.Left ? allOutputTerminals + 1 : allOutputTerminals;
+                            allOutputTerminals = terminal.Side == TerminalSide.Right ? allOutputTerminals + 1 : allOutputTerminals;
                         }
 
                         if (terminalPosition >= allOutputTerminals)
@@ -564,7 +564,7 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                             // terminals adds exactly one.
                             for (var i = 0; i <= (terminalPosition - allOutputTerminals); i++) // Adding any number of extra terminals
                             {
-                                vi.ConnectorPane.AddTerminal(TerminalSide.Left);
+                                vi.ConnectorPane.AddTerminal(TerminalSide.Right);
                             }
                         }
 
