@@ -143,10 +143,6 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                     HideRuntimeWindows();
                     window.ShowDialog();
                 }
-
-                // This early return skips WindowShown, so the event is raised only on the no-host
-                // path, and there only after ShowDialog returns.
-                return;
             }
             else
             {
