@@ -137,10 +137,16 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                 {
                     DisableEnabledRuntimeWindows(window);
                     window.Show();
+                    WindowShown?.Invoke(this,
+                        new BaseWindowShowCloseEventArgs(window, true, _windowToDisabledWindowsDictionary.Count));
                 }
                 else
                 {
                     HideRuntimeWindows();
+                    // ShowDialog returns only after the window has closed and WindowClosed has been
+                    // raised, so WindowShown is raised before it.
+                    WindowShown?.Invoke(this,
+                        new BaseWindowShowCloseEventArgs(window, true, _windowToDisabledWindowsDictionary.Count));
                     window.ShowDialog();
                 }
             }
@@ -153,16 +159,19 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                 {
                     DisableEnabledRuntimeWindows(window);
                     window.Show();
+                    WindowShown?.Invoke(this,
+                        new BaseWindowShowCloseEventArgs(window, true, _windowToDisabledWindowsDictionary.Count));
                 }
                 else
                 {
                     HideRuntimeWindows();
+                    // ShowDialog returns only after the window has closed and WindowClosed has been
+                    // raised, so WindowShown is raised before it.
+                    WindowShown?.Invoke(this,
+                        new BaseWindowShowCloseEventArgs(window, true, _windowToDisabledWindowsDictionary.Count));
                     window.ShowDialog();
                 }
             }
-
-            WindowShown?.Invoke(this,
-                new BaseWindowShowCloseEventArgs(window, true, _windowToDisabledWindowsDictionary.Count));
         }
 
         /// <summary>
