@@ -623,7 +623,12 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
             var targetScope = DefaultComponentHelpers.GetDefaultBuildSpecScope(TSCOMPluginInitializer.LastHost.GetSharedExportedValue<IDocumentManager>().ActiveProject.ActiveTarget).TargetScope;
             // Only the first resolved match is used to get the class type.
             var matches = await targetScope.ResolveAsync(udrClassnameResolved);
-            NIType type = MocCommon.SourceModel.TypeDefinitionHelpers.GetDataTypeFromCacheOrCreate(matches.FirstOrDefault().ReferenceDefinition as UdrClass);
+            var udrClass = matches.FirstOrDefault()?.ReferenceDefinition as UdrClass;
+            if (udrClass == null)
+            {
+                throw new NullReferenceException($"Unable to obtain class - {udrClassName}");
+            }
+            NIType type = MocCommon.SourceModel.TypeDefinitionHelpers.GetDataTypeFromCacheOrCreate(udrClass);
 
             using (var transaction = vi.TransactionManager.BeginTransaction("Create Property Node", TransactionPurpose.EngineeringChange))
             {
