@@ -398,9 +398,10 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                     var coercedComponent = (ComponentDefinition)component.ReferenceDefinition;
                     // && binds tighter than ||. A single-part namespace matches only when no
                     // namespace path was collected; otherwise a namespace matches when its
-                    // relative name equals the collected path split on backslashes.
+                    // relative name equals the collected path split on the directory separator
+                    // that Path.Combine joined it with.
                     var matchingNamespace = coercedComponent.GetDescendantComponentNamespaces()
-                        .FirstOrDefault(compNamespace => compNamespace.Name.IsSingle && fileNamewithNamespace.IsEmpty() || compNamespace.MakeRelativeDependencyName() == new QualifiedName(fileNamewithNamespace.Split('\\')));
+                        .FirstOrDefault(compNamespace => compNamespace.Name.IsSingle && fileNamewithNamespace.IsEmpty() || compNamespace.MakeRelativeDependencyName() == new QualifiedName(fileNamewithNamespace.Split(Path.DirectorySeparatorChar)));
                     if (matchingNamespace == null)
                     {
                         // When no namespace matches, the component's root namespace is returned

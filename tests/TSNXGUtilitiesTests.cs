@@ -118,6 +118,9 @@ public class TSNXGUtilitiesTests
                 "ConnectorPane 2", "Terminal Left 0 0 x", "Terminal Left 0 1 y", "Terminal Right 4 0 sum"
             },
             DescribeVI("Lib::Wrap.gvi"));
+
+        _utilities.CreateWrapperVIandAddToProject(_projectPath, "Lib::Add.gvi", Path.Combine(_directory, "Lib.gcomp", "Math", "Wrap.gvi"), "This Computer");
+        Assert.Equal("MethodCall Lib::Add.gvi", DescribeVI("Lib::Math::Wrap.gvi").First());
     }
 
     [Fact]
