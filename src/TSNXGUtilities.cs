@@ -77,15 +77,13 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
         {
             try
             {
-                var buildTargetUpdated = OpenProject(projectPath);
+                var project = OpenProject(projectPath);
 
-                if (buildTargetUpdated != null)
+                if (project != null)
                 {
-#pragma warning disable CS0168 // The variable 'dummy' is declared but never used
-                    // Blocking on Result surfaces async failures as an AggregateException, which
+                    // Blocking on the task surfaces async failures as an AggregateException, which
                     // the handler below unwraps.
-                    bool dummy = UpdateAllComponentBuildTargetsToGLL(buildTargetUpdated).Result;
-#pragma warning restore CS0168 // The variable 'dummy' is declared but never used
+                    UpdateAllComponentBuildTargetsToGLL(project).Wait();
                 }
             }
             catch (AggregateException aggregateException)
@@ -114,13 +112,13 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
             {
                 await ActivityHelpers.ContinueOnUI(TSCOMPluginInitializer.LastHost, "UpdateAllComponentBuildTargetsToGLL");
 
-                foreach (var tempProject in project.ChildScopes)
+                foreach (var childScope in project.ChildScopes)
                 {
-                    Envoy envoy = DefaultComponentHelpers.GetDefaultBuildSpecEnvoy((ITargetScopeService)tempProject);
+                    Envoy defaultBuildSpec = DefaultComponentHelpers.GetDefaultBuildSpecEnvoy((ITargetScopeService)childScope);
 
-                    if (envoy != null)
+                    if (defaultBuildSpec != null)
                     {
-                        foreach (var component in envoy.Envoys)
+                        foreach (var component in defaultBuildSpec.Envoys)
                         {
                             if (component.IsSourceFileReference())
                             {
@@ -223,9 +221,9 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                         var activeProject = compositionHost.GetSharedExportedValue<IDocumentManager>().ActiveProject;
                         // Every component under each target is loaded before the project is
                         // returned, so later lookups see loaded definitions.
-                        foreach (var activityRegion in activeProject.ChildScopes)
+                        foreach (var childScope in activeProject.ChildScopes)
                         {
-                            await ForceLoadAllComponents((ITargetScopeService)activityRegion);
+                            await ForceLoadAllComponents((ITargetScopeService)childScope);
                         }
 
                         return activeProject;
@@ -269,13 +267,13 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
         /// </summary>
         private static async Task<bool> ForceLoadAllComponents(ITargetScopeService targetScope)
         {
-            Envoy defaultTarget = DefaultComponentHelpers.GetDefaultBuildSpecEnvoy(targetScope);
-            if (defaultTarget == null)
+            Envoy defaultBuildSpec = DefaultComponentHelpers.GetDefaultBuildSpecEnvoy(targetScope);
+            if (defaultBuildSpec == null)
             {
                 return true;
             }
 
-            foreach (var item in defaultTarget.Envoys)
+            foreach (var item in defaultBuildSpec.Envoys)
             {
                 if (item.IsSourceFileReference())
                 {
@@ -354,28 +352,28 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
 
                 // Only the part from the segment containing "gcomp" onward is used. For
                 // "C:\p\Lib.gcomp\Sub\A.gvi", componentName is "Lib.gcomp" and
-                // fileNamewithNamespace is "Lib\Sub". Segments containing "gvi" are skipped, and
+                // namespacePath is "Lib\Sub". Segments containing "gvi" are skipped, and
                 // segments before the component are ignored.
-                var pathArray = viPath.Split(Path.DirectorySeparatorChar);
+                var pathSegments = viPath.Split(Path.DirectorySeparatorChar);
                 var componentName = string.Empty;
-                var fileNamewithNamespace = string.Empty;
-                foreach (var path in pathArray)
+                var namespacePath = string.Empty;
+                foreach (var segment in pathSegments)
                 {
                     if (componentName.IsEmpty())
                     {
                         // This is a substring test, so any segment that contains "gcomp" anywhere
                         // counts as the component.
-                        if (path.Contains("gcomp"))
+                        if (segment.Contains("gcomp"))
                         {
-                            componentName = path;
-                            fileNamewithNamespace = Path.GetFileNameWithoutExtension(componentName);
+                            componentName = segment;
+                            namespacePath = Path.GetFileNameWithoutExtension(componentName);
                         }
                     }
                     else
                     {
-                        if (!path.Contains("gvi"))
+                        if (!segment.Contains("gvi"))
                         {
-                            fileNamewithNamespace = Path.Combine(fileNamewithNamespace, path);
+                            namespacePath = Path.Combine(namespacePath, segment);
                         }
                     }
                 }
@@ -395,18 +393,18 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                     {
                         throw new ArgumentNullException(nameof(lsf));
                     }
-                    var coercedComponent = (ComponentDefinition)component.ReferenceDefinition;
+                    var componentDefinition = (ComponentDefinition)component.ReferenceDefinition;
                     // && binds tighter than ||. A single-part namespace matches only when no
                     // namespace path was collected; otherwise a namespace matches when its
                     // relative name equals the collected path split on the directory separator
                     // that Path.Combine joined it with.
-                    var matchingNamespace = coercedComponent.GetDescendantComponentNamespaces()
-                        .FirstOrDefault(compNamespace => compNamespace.Name.IsSingle && fileNamewithNamespace.IsEmpty() || compNamespace.MakeRelativeDependencyName() == new QualifiedName(fileNamewithNamespace.Split(Path.DirectorySeparatorChar)));
+                    var matchingNamespace = componentDefinition.GetDescendantComponentNamespaces()
+                        .FirstOrDefault(compNamespace => compNamespace.Name.IsSingle && namespacePath.IsEmpty() || compNamespace.MakeRelativeDependencyName() == new QualifiedName(namespacePath.Split(Path.DirectorySeparatorChar)));
                     if (matchingNamespace == null)
                     {
                         // When no namespace matches, the component's root namespace is returned
                         // instead of null.
-                        return coercedComponent.RootNamespace;
+                        return componentDefinition.RootNamespace;
                     }
 
                     return matchingNamespace;
@@ -462,7 +460,7 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
             await ActivityHelpers.ContinueOnUI(TSCOMPluginInitializer.LastHost, "DropVIAsync");
 
             var methodCall = MocCommonMethodCall.Create(ElementCreateInfo.ForNew);
-            using (var transaction = destVI.BlockDiagram.TransactionManager.BeginTransaction($"Drop VI", TransactionPurpose.EngineeringChange))
+            using (var transaction = destVI.BlockDiagram.TransactionManager.BeginTransaction("Drop VI", TransactionPurpose.EngineeringChange))
             {
                 // Target is set before the node is added, so the call is bound to the source VI
                 // when it enters the diagram.
@@ -620,10 +618,10 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
             var propertyNode = PropertyNode.Create(ElementCreateInfo.ForNew);
 
             // A name such as "A::B::C" becomes a three-part QualifiedName.
-            QualifiedName udrClassnameResolved = new QualifiedName(udrClassName.Split(new string[] { "::" }, StringSplitOptions.None));
+            QualifiedName qualifiedClassName = new QualifiedName(udrClassName.Split(new string[] { "::" }, StringSplitOptions.None));
             var targetScope = DefaultComponentHelpers.GetDefaultBuildSpecScope(TSCOMPluginInitializer.LastHost.GetSharedExportedValue<IDocumentManager>().ActiveProject.ActiveTarget).TargetScope;
             // Only the first resolved match is used to get the class type.
-            var matches = await targetScope.ResolveAsync(udrClassnameResolved);
+            var matches = await targetScope.ResolveAsync(qualifiedClassName);
             var udrClass = matches.FirstOrDefault()?.ReferenceDefinition as UdrClass;
             if (udrClass == null)
             {
@@ -721,28 +719,27 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
             {
                 await ActivityHelpers.ContinueOnUI(TSCOMPluginInitializer.LastHost, "GetClassesForNodeLibraryAsync");
 
-                var className = new QualifiedName(typeName.Split(new string[] { "::" }, StringSplitOptions.None));
+                var qualifiedTypeName = new QualifiedName(typeName.Split(new string[] { "::" }, StringSplitOptions.None));
                 var project = TSCOMPluginInitializer.LastHost.GetSharedExportedValue<IDocumentManager>().ActiveProject;
                 var targetScope = DefaultComponentHelpers.GetDefaultBuildSpecScope(project.ActiveTarget).TargetScope;
                 // The namespace is resolved first so that the class enumeration below can see its
                 // classes.
-                await targetScope.ResolveAsync(className);
+                await targetScope.ResolveAsync(qualifiedTypeName);
 
-                var udrClasses = targetScope.GetUdrClassesInNamespace(className);
                 // Materialised once so the length and the loop use the same sequence without
                 // enumerating it twice.
-                var udrClassesArray = udrClasses as UdrClass[] ?? udrClasses.ToArray();
-                var displaynames = new string[udrClassesArray.Length];
-                var longnames = new string[udrClassesArray.Length];
+                var udrClasses = targetScope.GetUdrClassesInNamespace(qualifiedTypeName).ToArray();
+                var classNames = new string[udrClasses.Length];
+                var longNames = new string[udrClasses.Length];
                 int index = 0;
-                foreach (var udrClass in udrClassesArray)
+                foreach (var udrClass in udrClasses)
                 {
-                    displaynames[index] = udrClass.AbsoluteName.ToUserVisibleString();
-                    longnames[index] = udrClass.LongName;
+                    classNames[index] = udrClass.AbsoluteName.ToUserVisibleString();
+                    longNames[index] = udrClass.LongName;
                     index++;
                 }
 
-                return new Tuple<string[], string[]>(displaynames, longnames);
+                return new Tuple<string[], string[]>(classNames, longNames);
             }
             catch (Exception ex)
             {
@@ -783,12 +780,12 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
             {
                 await ActivityHelpers.ContinueOnUI(TSCOMPluginInitializer.LastHost, "GetPropertiesForNodeClassAsync");
 
-                var qualifiedClassName = new QualifiedName(typeName.Split(new string[] { "::" }, StringSplitOptions.None));
+                var qualifiedTypeName = new QualifiedName(typeName.Split(new string[] { "::" }, StringSplitOptions.None));
                 var project = TSCOMPluginInitializer.LastHost.GetSharedExportedValue<IDocumentManager>().ActiveProject;
                 var targetScope = DefaultComponentHelpers.GetDefaultBuildSpecScope(project.ActiveTarget).TargetScope;
-                await targetScope.ResolveAsync(qualifiedClassName);
+                await targetScope.ResolveAsync(qualifiedTypeName);
 
-                foreach (var udrClass in targetScope.GetUdrClassesInNamespace(qualifiedClassName))
+                foreach (var udrClass in targetScope.GetUdrClassesInNamespace(qualifiedTypeName))
                 {
                     // The first class whose user-visible name matches, ignoring case, is returned;
                     // any later matches are ignored.
