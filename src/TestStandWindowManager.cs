@@ -48,12 +48,11 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
             // this path.
             if (TSNXGUtilities.AppMainWindowHandle != 0)
             {
-                window = (BaseWindow)sender;
                 if (window.IsModal)
                 {
                     // A closing runtime modal re-enables the host main window and the runtime
                     // panels it disabled when shown.
-                    if ((window as Window).IsRuntimeWindow())
+                    if (window.IsRuntimeWindow())
                     {
                         NativeWindowMethods.EnableWindow((IntPtr)(long)TSNXGUtilities.AppMainWindowHandle, true);
                         EnableDisabledRuntimeWindows(window);
@@ -63,7 +62,7 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                         // A non-runtime modal hid all runtime panels when shown; they are shown
                         // again only if a runtime modal is still open.
                         bool anyRuntimeWindowsOpen = Application.Current.AnyBaseWindowsInApplication(w =>
-                            (w as Window).IsRuntimeWindow() && w.IsModal);
+                            w.IsRuntimeWindow() && w.IsModal);
 
                         if (anyRuntimeWindowsOpen)
                         {
@@ -74,26 +73,24 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
 
                 WindowClosed?.Invoke(this,
                         new BaseWindowShowCloseEventArgs(window, window.IsModal, _windowToDisabledWindowsDictionary.Count));
-                (window as Window).Closed -= OnWindowClosed;
+                window.Closed -= OnWindowClosed;
 
                 // Restore owner back to original to prevent windows from showing on top of TestStand + and going off screen
-                var interopHelper = new WindowInteropHelper(window as Window);
+                var interopHelper = new WindowInteropHelper(window);
                 interopHelper.Owner = _sPreviousOwner;
             }
             else
             {
-                BaseWindow w = (BaseWindow)sender;
-
-                if (w.IsModal)
+                if (window.IsModal)
                 {
-                    if ((w as Window).IsRuntimeWindow())
+                    if (window.IsRuntimeWindow())
                     {
-                        EnableDisabledRuntimeWindows(w);
+                        EnableDisabledRuntimeWindows(window);
                     }
                     else
                     {
                         bool anyRuntimeWindowsOpen = Application.Current.AnyBaseWindowsInApplication(bw =>
-                            (bw as Window).IsRuntimeWindow() && bw.IsModal);
+                            bw.IsRuntimeWindow() && bw.IsModal);
 
                         if (anyRuntimeWindowsOpen)
                         {
@@ -103,8 +100,8 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
                 }
 
                 WindowClosed?.Invoke(this,
-                        new BaseWindowShowCloseEventArgs(w, w.IsModal, _windowToDisabledWindowsDictionary.Count));
-                (w as Window).Closed -= OnWindowClosed;
+                        new BaseWindowShowCloseEventArgs(window, window.IsModal, _windowToDisabledWindowsDictionary.Count));
+                window.Closed -= OnWindowClosed;
             }
         }
 
