@@ -51,7 +51,7 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
             // Registering the window manager through a batch makes it the exported IWindowManager
             // for the host, so shell dialogs go through TestStand ownership logic.
             var batch = new CompositionBatch();
-            AttributedModelServices.AddExportedValue<IWindowManager>(batch, new NationalInstruments.TestStandCOMPlugin.Interfaces.TestStandWindowManager());
+            batch.AddExportedValue<IWindowManager>(new TestStandWindowManager());
 
             LastHost.Compose(batch);
 
