@@ -6,7 +6,7 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
     /// <summary>
     /// Used to expose TestStandNXGUtilities class to TestStand client
     /// </summary>
-    [Guid("BD691DD3-1CC8-4995-9245-530A8837AB6D")]
+    [Guid(TSNXGUtilities.InterfaceId)]
     [ComVisible(true)]
     public interface ITestStandNXGUtilities
     {
@@ -83,7 +83,7 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
     /// Exposed to COM with a fixed GUID, so client type libraries depend on it; changing the GUID
     /// or the short backing type breaks clients already registered against it.
     /// </summary>
-    [Guid("B5145ED5-460A-41E4-957D-E45FC9C0C713")]
+    [Guid(TSNXGUtilities.NodeDirectionInterfaceId)]
     [ComVisible(true)]
     public enum NodeDirection : short
     {
@@ -99,7 +99,7 @@ namespace NationalInstruments.TestStandCOMPlugin.Interfaces
     /// Values are bit flags. Combined members must equal the OR of their parts, so keep any new
     /// flag a distinct power of two.
     /// </summary>
-    [Guid("B301DC16-290C-4B01-B18F-D138B54FE59B")]
+    [Guid(TSNXGUtilities.NodeOptionsInterfaceId)]
     [ComVisible(true)]
     public enum NodeOptions : short
     {
